@@ -133,26 +133,32 @@ class TelvedexSetup
         // Settings are first gathered in a staging folder, so nothing in the target changes until
         // the whole copy has succeeded.
         string staging = target + ".settings-" + Guid.NewGuid().ToString("N"); Directory.CreateDirectory(staging);
-        File.Copy(config, Path.Combine(staging, "clientoptions.json"), false);
-        CopyTree(Path.Combine(source, "characterdata"), Path.Combine(staging, "characterdata"));
-        CopyTree(Path.Combine(source, "minimap"), Path.Combine(staging, "minimap"));
-        // This check comes after staging so it sees the target as it is just before the moves
-        // begin.
-        foreach (string dir in new [] { "characterdata", "minimap" }) if (Directory.Exists(Path.Combine(target, dir))) throw new IOException("This client already has player data. It was left unchanged.");
-        // Rehashing the source after copying catches a save made by the old client during the
-        // copy.
-        using (var before = File.OpenRead(config)) using (var after = File.OpenRead(Path.Combine(staging, "clientoptions.json"))) if (Hash(before) != Hash(after)) throw new IOException("Settings changed while copying; close the previous client and retry.");
-        var moved = new System.Collections.Generic.List<string>();
         try
         {
-            // Only folders that exist in staging are moved, and each one is recorded so the catch
-            // block can move it back.
-            foreach (string dir in new [] { "characterdata", "minimap" }) if (Directory.Exists(Path.Combine(staging, dir))) { Directory.Move(Path.Combine(staging, dir), Path.Combine(target, dir)); moved.Add(dir); }
-            Directory.CreateDirectory(Path.GetDirectoryName(targetConfig)); File.Move(Path.Combine(staging, "clientoptions.json"), targetConfig);
+            File.Copy(config, Path.Combine(staging, "clientoptions.json"), false);
+            CopyTree(Path.Combine(source, "characterdata"), Path.Combine(staging, "characterdata"));
+            CopyTree(Path.Combine(source, "minimap"), Path.Combine(staging, "minimap"));
+            // This check comes after staging so it sees the target as it is just before the moves
+            // begin.
+            foreach (string dir in new [] { "characterdata", "minimap" }) if (Directory.Exists(Path.Combine(target, dir))) throw new IOException("This client already has player data. It was left unchanged.");
+            // Rehashing the source after copying catches a save made by the old client during the
+            // copy.
+            using (var before = File.OpenRead(config)) using (var after = File.OpenRead(Path.Combine(staging, "clientoptions.json"))) if (Hash(before) != Hash(after)) throw new IOException("Settings changed while copying; close the previous client and retry.");
+            var moved = new System.Collections.Generic.List<string>();
+            try
+            {
+                // Only folders that exist in staging are moved, and each one is recorded so the catch
+                // block can move it back.
+                foreach (string dir in new [] { "characterdata", "minimap" }) if (Directory.Exists(Path.Combine(staging, dir))) { Directory.Move(Path.Combine(staging, dir), Path.Combine(target, dir)); moved.Add(dir); }
+                Directory.CreateDirectory(Path.GetDirectoryName(targetConfig)); File.Move(Path.Combine(staging, "clientoptions.json"), targetConfig);
+            }
+            catch { foreach (string dir in moved) Directory.Move(Path.Combine(target, dir), Path.Combine(staging, dir)); throw; }
+            File.WriteAllText(Path.Combine(target, "SETTINGS-IMPORT.txt"), "Copied settings from: " + source + "\r\nPrevious client unchanged. Server connection configuration was not copied.");
+            return "Hotkeys, settings and minimap copied. Previous client preserved.";
         }
-        catch { foreach (string dir in moved) Directory.Move(Path.Combine(target, dir), Path.Combine(staging, dir)); throw; }
-        File.WriteAllText(Path.Combine(target, "SETTINGS-IMPORT.txt"), "Copied settings from: " + source + "\r\nPrevious client unchanged. Server connection configuration was not copied.");
-        return "Hotkeys, settings and minimap copied. Previous client preserved.";
+        // The staging folder holds only copies, so it is removed whether the migration succeeds or
+        // fails.
+        finally { Directory.Delete(staging, true); }
     }
 
     [STAThread]
