@@ -3,7 +3,7 @@
 # setup's headless modes, and checks exit codes, written messages and what is left on disk.
 set -u
 cd "$(dirname "$0")/.."
-setup=$PWD/001_part/bin/Release/net48/TelvedexSetup.exe
+setup=$PWD/TelvedexSetup/bin/Release/net48/TelvedexSetup.exe
 work=$(cd "$(mktemp -d)" && pwd -P); trap 'rm -rf "$work"' EXIT
 passed=0 failed=0
 check() { if eval "$2"; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAIL: $1"; fi; }
